@@ -18,6 +18,11 @@ namespace Sony.RaldaVo.TextGen.CoreUI
         {
         }
 
+        public ScrollBar(String id)
+            : this(id, false)
+        {
+        }
+
         public ScrollBar(String id, bool visible)
         {
             Id = id;

@@ -25,6 +25,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 	using Sony.RaldaVo.TextGen.CoreGraphics;
 	using Sony.RaldaVo.TextGen.CoreGraphics.FilterLibrary;
 	using Sony.RaldaVo.TextGen.CoreGraphics.NodeLibrary;
+	using Sony.RaldaVo.TextGen.Platform;
 
 /// <summary>
 /// This class is the host for a widget base tree.
