@@ -240,7 +240,15 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                                     throw new Exception("> symbol not preceded by ~ or -");
                                 }
 
-                                subPatterns.Insert(0, new PatternNode(preceding, softlink));
+                                if (preceding == String.Empty && subPatterns.Count > 0)
+                                {
+                                    // the link follows a parenthesized group: it links that group
+                                    subPatterns[0].softlink = softlink;
+                                }
+                                else
+                                {
+                                    subPatterns.Insert(0, new PatternNode(preceding, softlink));
+                                }
 
                                 pattern = pattern.Substring(ndx + 1);
 
