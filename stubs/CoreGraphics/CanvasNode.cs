@@ -525,7 +525,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 				gs.Graphics.IntersectClip(RectangleF);
 			}
 
-			DrawChildren(gs, true);
+			DrawChildren(gs);
 
 			if (saved != null)
 				gs.Graphics.Restore(saved);

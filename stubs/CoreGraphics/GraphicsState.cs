@@ -16,6 +16,27 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 		private Stack<Matrix2D> matrices = new Stack<Matrix2D>();
 		private Stack<TextRenderingHint> hints = new Stack<TextRenderingHint>();
 		private float opacity = 1f;
+		private Pass pass = new Pass(false, false, 0, 0);
+
+		/// <summary>
+		/// The drawing pass a node is drawn in: whether NoClip nodes are left out, and the isometric
+		/// level and separation.
+		/// </summary>
+		internal class Pass
+		{
+			public readonly bool SkipTopMost;
+			public readonly bool Isometric;
+			public readonly int Level;
+			public readonly float Separation;
+
+			public Pass(bool skipTopMost, bool isometric, int level, float separation)
+			{
+				SkipTopMost = skipTopMost;
+				Isometric = isometric;
+				Level = level;
+				Separation = separation;
+			}
+		}
 
 		public GraphicsState()
 		{
@@ -45,6 +66,12 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 		{
 			get { return opacity; }
 			set { opacity = value; }
+		}
+
+		internal Pass CurrentPass
+		{
+			get { return pass; }
+			set { pass = value; }
 		}
 
 		public void PushMatrix()

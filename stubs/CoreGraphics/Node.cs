@@ -580,17 +580,20 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 				return;
 
 			float opacitySaved = gs.Opacity;
+			GraphicsState.Pass passSaved = gs.CurrentPass;
 			gs.PushMatrix();
 			MultiplyLocal(gs.Matrix);
 			if (isometric && level > 0)
 				gs.Matrix.Translate(separation * 8, -separation * 8);
 			gs.Opacity *= NodeOpacity;
+			gs.CurrentPass = new GraphicsState.Pass(skipTopMost, isometric, level, separation);
 			gs.Apply();
 
 			DrawNode(gs);
 
 			gs.PopMatrix();
 			gs.Opacity = opacitySaved;
+			gs.CurrentPass = passSaved;
 			gs.Apply();
 		}
 
@@ -612,13 +615,17 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 		/// </summary>
 		protected virtual void DrawNode(GraphicsState gs)
 		{
-			DrawChildren(gs, false);
+			DrawChildren(gs);
 		}
 
-		protected void DrawChildren(GraphicsState gs, bool skipTopMost)
+		/// <summary>
+		/// Draws the children one level down in the pass the node is drawn in.
+		/// </summary>
+		protected void DrawChildren(GraphicsState gs)
 		{
+			GraphicsState.Pass pass = gs.CurrentPass;
 			foreach (Node child in new List<Node>(children))
-				child.OnDraw(gs, skipTopMost, false, 1, 0);
+				child.OnDraw(gs, pass.SkipTopMost, pass.Isometric, pass.Level + 1, pass.Separation);
 		}
 
 		#endregion

@@ -73,7 +73,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 					gs.Graphics.DrawRectangle(pen, rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height);
 			}
 
-			DrawChildren(gs, true);
+			DrawChildren(gs);
 		}
 	}
 
@@ -110,7 +110,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 					gs.Graphics.FillRectangle(brush, box);
 			}
 
-			DrawChildren(gs, true);
+			DrawChildren(gs);
 		}
 	}
 }
