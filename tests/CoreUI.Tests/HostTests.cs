@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Sony.RaldaVo.TextGen.CoreGraphics;
+using Sony.RaldaVo.TextGen.CoreGraphics.Layout;
 using Xunit;
 
 namespace Sony.RaldaVo.TextGen.CoreUI.Tests
@@ -15,6 +16,8 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 		public readonly List<string> Log = new List<string>();
 		public bool Promote = false;
 		public bool HandleKeys = false;
+		public Action Pressed;
+		public readonly CanvasNode Knob = new CanvasNode("knob");
 
 		public Probe(string id, int x, int y, int w, int h, string fill)
 		{
@@ -23,8 +26,16 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 			Placement = new Rectangle(x, y, w, h);
 			CanvasNode skin = new CanvasNode();
 			skin.Fill = fill;
+			Knob.HitTarget = true;
+			Knob.Box.ContentRectangle = new LayoutRectangle(new LayoutValue(10, LayoutValue.UnitType.Pixel), new LayoutValue(10, LayoutValue.UnitType.Pixel));
+			skin.Add(Knob);
 			SetSkin(skin, "skin");
-			MouseDown += (hit, ms) => Log.Add("down " + hit.Id + " " + ms.X + "," + ms.Y);
+			MouseDown += (hit, ms) =>
+			{
+				Log.Add("down " + hit.Id + " " + ms.X + "," + ms.Y);
+				if (Pressed != null)
+					Pressed();
+			};
 			ClickEx += (hit, ms) => Log.Add((ms.RightButton ? "rclick " : "click ") + hit.Id);
 			DoubleClick += (hit, ms) => Log.Add("dblclick " + hit.Id);
 			MouseEnter += hit => Log.Add("enter " + hit.Id);
