@@ -217,6 +217,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 		public void LoadSkin(object resourceSpace, string path, string id)
 		{
 			CanvasNode canvas = (CanvasNode)SerializerCache.Deserialize(resourceSpace, path, typeof(CanvasNode));
+			canvas.AdoptChildren();
 			SetSkin(canvas, id);
 		}
 

@@ -361,6 +361,19 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 			return true;
 		}
 
+		/// <summary>
+		/// Gives the nodes below this one their parent; the XML serializer fills the child lists
+		/// directly.
+		/// </summary>
+		internal void AdoptChildren()
+		{
+			foreach (Node child in children)
+			{
+				child.parent = this;
+				child.AdoptChildren();
+			}
+		}
+
 		internal void DisableAnimationCount(bool disable)
 		{
 			animationDisableCount += disable ? 1 : -1;

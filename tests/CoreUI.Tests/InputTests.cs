@@ -28,10 +28,13 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				form.Move(5, 5);
 				Assert.Equal("leave", a.Take());
 				Assert.Equal(Cursors.Default, form.Cursor);
+				form.Move(50, 50);
+				form.RaiseMouseLeave();
+				Assert.Equal("enter a|move 30,30|leave", a.Take());
 
 				string hooks = String.Empty;
-				Widget.ClickHook click = (w, hit, right) => hooks += "click " + hit.Id + right;
-				Widget.MouseDownHook down = (w, hit, right) => hooks += "down " + hit.Id + right;
+				Widget.ClickHook click = (w, hit, right) => hooks += (w == a) ? "click " + hit.Id + right : "?";
+				Widget.MouseDownHook down = (w, hit, right) => hooks += (w == a) ? "down " + hit.Id + right : "?";
 				Widget.MouseUpHook up = () => hooks += "up";
 				Widget.GlobalClickHook += click;
 				Widget.GlobalMouseDownHook += down;

@@ -3,6 +3,9 @@ using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 
+// A form shown by one test takes the keyboard focus from another's, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 {
 	/// <summary>
