@@ -79,6 +79,8 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 				{
 					visible = value;
 					Invalidate();
+					// what is drawn and hit changes, the host's topmost nodes among it
+					Root.RaiseLayoutChanged(this);
 				}
 			}
 		}

@@ -154,6 +154,12 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 					Assert.Equal(Color.Red.ToArgb(), Argb(bmp, 70, 50));
 				Assert.Same(a, form.Host.FindWidget(70, 50));
 
+				// a topmost node goes with its hidden parent
+				a.Parent.Visible = false;
+				using (Bitmap bmp = form.Paint())
+					Assert.Equal(Color.Blue.ToArgb(), Argb(bmp, 70, 50));
+				Assert.Same(b, form.Host.FindWidget(70, 50));
+
 				form.Host.IsometricSeparation = 1;
 				using (Bitmap bmp = form.Paint())
 					Assert.Equal(Color.Blue.ToArgb(), Argb(bmp, 125, 35));
