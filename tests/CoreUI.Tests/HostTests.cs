@@ -175,7 +175,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				form.Host.Closing += () => closing++;
 				TestForm.Pump(30);
 				Assert.NotNull(form.Host.GetManagedTimer(50, false, true, (s, e) => fired++));
-				form.Host.Close();
+				form.Host.Dispose();
 				form.Host.Close();
 				Assert.Equal(1, closing);
 				// a tick posted before Close may still arrive

@@ -160,10 +160,15 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				using (Bitmap bmp = form.Paint())
 					Assert.NotEqual(Color.White.ToArgb(), bmp.GetPixel(40, 70).ToArgb());
 
-				form.Host.DefaultWidget = b;
-				form.Host.Focus = null;
+				// a focus widget that left the tree gives way to the one now at its place
+				form.Host.Focus = k;
+				a.RemoveChildById("k");
 				form.Host.RestoreFocus();
 				Assert.Same(b, form.Host.Focus);
+				form.Host.DefaultWidget = a;
+				form.Host.Focus = null;
+				form.Host.RestoreFocus();
+				Assert.Same(a, form.Host.Focus);
 			}
 		}
 

@@ -34,9 +34,17 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				Assert.Equal(160, pageBar.Coverage);
 
 				// the wheel goes to the innermost scrolling canvas under the pointer, or a ScrollBar
+				form.Down(30, 100);
+				form.Wheel(30, 100, -120);
+				form.Up(30, 100);
+				Assert.Equal(0, listBar.Position);
 				form.Wheel(30, 100, -120);
 				double at = listBar.Position;
 				Assert.True(at > 0.2);
+				// items scrolled out of the list are clipped away
+				Assert.Same(w, form.Host.FindWidget(30, 25));
+				using (Bitmap b = form.Paint())
+					Assert.Equal(Color.White.ToArgb(), b.GetPixel(30, 25).ToArgb());
 				form.Wheel(114, 60, -120);
 				Assert.True(listBar.Position > at);
 				Assert.Equal(0, pageBar.Position);
