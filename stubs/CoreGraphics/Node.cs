@@ -79,7 +79,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 				{
 					visible = value;
 					Invalidate();
-					// what is drawn and hit changes, the host's topmost nodes among it
+					// what is drawn and hit changes: the host lists its topmost nodes again
 					Root.RaiseLayoutChanged(this);
 				}
 			}

@@ -85,6 +85,10 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 					form.Host.Add(w);
 					using (Bitmap b = form.Paint())
 						Assert.Equal(Color.Navy.ToArgb(), b.GetPixel(30, 30).ToArgb());
+
+					Assert.Throws<FileNotFoundException>(() => w.LoadSkin(null, path + ".none", "skin"));
+					File.WriteAllText(path, "<CanvasNode><CanvasNode AutoScroll=\"true\"><Box><ContentRectangle /></Box></CanvasNode></CanvasNode>");
+					Assert.Equal("Autoscroll canvases must have defined widths", Assert.Throws<Exception>(() => w.LoadSkin(null, path, "skin")).Message);
 				}
 			}
 			finally
@@ -141,6 +145,10 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				form.Key(Keys.Escape);
 				Assert.Equal(44 / 132.0, sb.Position, 6);
 				form.Up(5, 113);
+
+				// more content keeps the view where it was
+				sb.Range = 500;
+				Assert.Equal(0.25, sb.Position, 6);
 			}
 		}
 	}
