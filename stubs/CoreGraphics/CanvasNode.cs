@@ -217,6 +217,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 		public void LoadSkin(object resourceSpace, string path, string id)
 		{
 			CanvasNode canvas = (CanvasNode)SerializerCache.Deserialize(resourceSpace, path, typeof(CanvasNode));
+			canvas.AdoptChildren();
 			SetSkin(canvas, id);
 		}
 
@@ -525,7 +526,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 				gs.Graphics.IntersectClip(RectangleF);
 			}
 
-			DrawChildren(gs, true);
+			DrawChildren(gs);
 
 			if (saved != null)
 				gs.Graphics.Restore(saved);
