@@ -9,7 +9,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.Layout
 	using System.Drawing;
 	using System.Xml.Serialization;
 
-	public class LayoutValue
+	public class LayoutValue : ICloneable
 	{
 		public enum UnitType
 		{
@@ -69,6 +69,11 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.Layout
 			set { unit2 = value; }
 		}
 
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
+
 		private static double Part(double v, UnitType u, double parent)
 		{
 			return (u == UnitType.Relative || u == UnitType.Percentage) ? v * parent : v;
@@ -83,7 +88,10 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.Layout
 		}
 	}
 
-	public class LayoutRectangle
+	/// <summary>
+	/// Cloneable, so that each widget styled by a stylesheet gets a rectangle of its own.
+	/// </summary>
+	public class LayoutRectangle : ICloneable
 	{
 		private LayoutValue left = null;
 		private LayoutValue top = null;
@@ -113,6 +121,16 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.Layout
 		public LayoutRectangle(LayoutValue width, LayoutValue height, LayoutValue lineWidth, LayoutValue scrollIncrement, LayoutValue pageScrollPercentage)
 			: this(width, height)
 		{
+		}
+
+		public object Clone()
+		{
+			return new LayoutRectangle(Copy(left), Copy(top), Copy(width), Copy(height));
+		}
+
+		private static LayoutValue Copy(LayoutValue value)
+		{
+			return (value == null) ? null : (LayoutValue)value.Clone();
 		}
 
 		public LayoutValue Left

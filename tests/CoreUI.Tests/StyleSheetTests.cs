@@ -158,7 +158,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 
 			Assert.Equal("second", w.TooltipText);
 			Assert.Equal(0.5, w.HoverDelay);
-			// non-cloneable data is set as is
+			// layout data is set
 			Assert.NotNull(w.OverlayRectangle);
 			Assert.Equal(String.Empty, w.Fill);
 			Assert.Equal("b.xml", ss.GetSkin(null, typeof(Widget), "w"));
