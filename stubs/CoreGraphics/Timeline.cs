@@ -12,8 +12,14 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 	public class Timeline
 	{
+		#region Data
+
 		private double referenceTick = 0;
 		private List<Row> rows = new List<Row>();
+
+		#endregion
+
+		#region Properties
 
 		public double ReferenceTick
 		{
@@ -21,7 +27,11 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 			set { referenceTick = value; }
 		}
 
-		public Row FindRow(Node node, string property, bool create)
+		#endregion
+
+		#region Rows
+
+		public Row FindRow(Node node, string property, bool unused)
 		{
 			foreach (Row row in rows)
 			{
@@ -29,27 +39,20 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 					return row;
 			}
 
-			return create ? AddRow(node, property, false, false) : null;
+			return null;
 		}
 
-		/// <summary>
-		/// Removes the row of the node and property; complete sets its end value first.
-		/// </summary>
-		public void RemoveRow(Node node, string property, bool complete, bool unused)
+		public void RemoveRow(Node node, string property, bool unused, bool unused2)
 		{
 			Row row = FindRow(node, property, false);
 			if (row != null)
-			{
-				if (complete)
-					row.Update(double.PositiveInfinity);
 				Remove(row);
-			}
 		}
 
 		/// <summary>
 		/// Adds a row for the node and property in place of any row it had.
 		/// </summary>
-		public Row AddRow(Node node, string property, bool replace, bool unused)
+		public Row AddRow(Node node, string property, bool unused, bool unused2)
 		{
 			RemoveRow(node, property, false, false);
 
@@ -82,9 +85,11 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 		private void Remove(Row row)
 		{
-			rows.Remove(row);
-			row.OnRemove();
+			if (rows.Remove(row))
+				row.OnRemove();
 		}
+
+		#endregion
 	}
 }
 
