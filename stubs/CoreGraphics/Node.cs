@@ -253,21 +253,10 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 			index = Math.Max(0, Math.Min(index, children.Count));
 			children.Insert(index, node);
 			node.parent = this;
-			node.AdoptChildren();
 
 			OnChildAdded(node);
 			node.Invalidate();
 			Root.RaiseLayoutInvalidated(node);
-		}
-
-		// Children read from XML go into the list directly; link them to their parents.
-		private void AdoptChildren()
-		{
-			foreach (Node child in children)
-			{
-				child.parent = this;
-				child.AdoptChildren();
-			}
 		}
 
 		public void RemoveChildById(string id)
