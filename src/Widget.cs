@@ -367,6 +367,10 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 				if (hasFocus != value)
 				{
 					hasFocus = value;
+					if (value)
+						ImeManager.Instance.BeginInput(this);
+					else
+						ImeManager.Instance.EndInput();
 					
 					if (this.FocusChanged != null)
 						this.FocusChanged(this, value);
