@@ -870,10 +870,10 @@ public class WidgetHost : System.IDisposable
 				if (widgetHandler.DragSource == true)
 				{
 					// A drag-source widget starts a system drag-and-drop instead of an internal
-					// drag; DoDragDrop returns only when that operation ends, and the state then
-					// returns to Inactive.
-					control_DoDragDrop(parent, widgetHandler, e.X, e.Y);
+					// drag; DoDragDrop returns only when that operation ends, and the state is
+					// Inactive first, as moves dispatched within it must not start another drag.
 					this.mouseState = MouseState.Inactive;
+					control_DoDragDrop(parent, widgetHandler, e.X, e.Y);
 				}
 				else
 				{
