@@ -82,8 +82,8 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.FilterLibrary
 		}
 
 		/// <summary>
-		/// Scales each pixel's alpha by the circular wipe: full inside the progress radius, fading
-		/// to none over the falloff (distances normalized to the corner).
+		/// Scales each premultiplied pixel by the circular wipe: full inside the progress radius,
+		/// fading to none over the falloff (distances normalized to the corner).
 		/// </summary>
 		public void Process(ImageLock image, double amount)
 		{
@@ -100,8 +100,9 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.FilterLibrary
 					double factor = (mask.Falloff > 0) ? (mask.Progress + mask.Falloff / 2 - d) / mask.Falloff : (d <= mask.Progress ? 1 : 0);
 					factor = 1 - amount * (1 - Math.Max(0, Math.Min(1, factor)));
 
-					int i = (y * image.Width + x) * 4 + 3;
-					pixels[i] = (byte)(pixels[i] * factor);
+					// premultiplied: colour and alpha scale together
+					for (int i = (y * image.Width + x) * 4, end = i + 4; i < end; i++)
+						pixels[i] = (byte)(pixels[i] * factor);
 				}
 			}
 		}

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the engine's image store (not the real engine): an ImageLock is a pinned BGRA
- * buffer, and a Bitmap made from it shares its pixels.
+ * buffer with premultiplied alpha, and a Bitmap made from it shares its pixels (libgdiplus draws
+ * a premultiplied bitmap in place; a plain ARGB one it copies).
  */
 namespace Sony.RaldaVo.TextGen.CoreGraphics
 {
@@ -66,9 +67,9 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 
 			for (int i = 0; i < pixels.Length; i += 4)
 			{
-				pixels[i] = color.B;
-				pixels[i + 1] = color.G;
-				pixels[i + 2] = color.R;
+				pixels[i] = (byte)(color.B * color.A / 255);
+				pixels[i + 1] = (byte)(color.G * color.A / 255);
+				pixels[i + 2] = (byte)(color.R * color.A / 255);
 				pixels[i + 3] = color.A;
 			}
 
@@ -77,7 +78,7 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 
 		public Bitmap BitmapFromImageLock(ImageLock imageLock)
 		{
-			return new Bitmap(imageLock.Width, imageLock.Height, imageLock.Width * 4, System.Drawing.Imaging.PixelFormat.Format32bppArgb, imageLock.Scan0);
+			return new Bitmap(imageLock.Width, imageLock.Height, imageLock.Width * 4, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, imageLock.Scan0);
 		}
 	}
 }
