@@ -3,6 +3,9 @@ using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 
+// Windows Forms under Mono runs one UI thread at a time: the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 {
 	/// <summary>
