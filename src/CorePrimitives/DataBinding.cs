@@ -407,11 +407,6 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 					get { return listIndex; }
 				}
 
-				public object Key
-				{
-					get { return key; }
-				}
-
 				// the declared type of the container and of the value
 				internal Type ContainerType
 				{

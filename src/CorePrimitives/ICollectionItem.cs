@@ -1,5 +1,3 @@
-using System;
-
 namespace Sony.RaldaVo.TextGen.CorePrimitives
 {
 	/// <summary>

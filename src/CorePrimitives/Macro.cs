@@ -44,11 +44,6 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 			return Math.Abs((long)a - (long)b) <= epsilon;
 		}
 
-		public static bool IsWithinEpsilon(double a, double b, double epsilon)
-		{
-			return Math.Abs(a - b) <= epsilon;
-		}
-
 		#endregion Methods
 	}
 }

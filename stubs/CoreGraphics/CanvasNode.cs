@@ -42,7 +42,6 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 		private string binding = String.Empty;
 		private object dataContext = null;
 		private string fill = String.Empty;
-		private bool scrollVisible = false;
 
 		#endregion
 
@@ -266,7 +265,6 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics
 
 		public void NotifyScrollVisibilityChange(bool visible, double margin, LayoutValue.UnitType unit)
 		{
-			scrollVisible = visible;
 		}
 
 		/// <summary>

@@ -142,7 +142,6 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.Timeline
 
 	public class ValueRow : Row
 	{
-		private string name = String.Empty;
 		private Block block = null;
 		private NodeHandler invalidation = null;
 		private object[] args = new object[] { };
@@ -156,7 +155,6 @@ namespace Sony.RaldaVo.TextGen.CoreGraphics.Timeline
 
 		public void Initialize(string name, object owner, Block block, bool absolute, bool unused, NodeHandler invalidation, object[] args)
 		{
-			this.name = name;
 			this.block = block;
 			this.invalidation = invalidation;
 			this.args = args;

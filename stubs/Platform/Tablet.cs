@@ -32,8 +32,6 @@ namespace Sony.RaldaVo.TextGen.Platform
 		#region Data
 		private static readonly Tablet instance = new Tablet();
 
-		// The device delivers from its own thread, so every queue access takes this lock.
-		private readonly object sync = new object();
 		private Dictionary<IntPtr, List<Packet>> queues = new Dictionary<IntPtr, List<Packet>>();
 
 		public static Tablet Instance
@@ -54,19 +52,13 @@ namespace Sony.RaldaVo.TextGen.Platform
 
 		public void Register(IntPtr hwnd)
 		{
-			lock (sync)
-			{
-				if (!queues.ContainsKey(hwnd))
-					queues.Add(hwnd, new List<Packet>());
-			}
+			if (!queues.ContainsKey(hwnd))
+				queues.Add(hwnd, new List<Packet>());
 		}
 
 		public void Unregister(IntPtr hwnd)
 		{
-			lock (sync)
-			{
-				queues.Remove(hwnd);
-			}
+			queues.Remove(hwnd);
 		}
 
 		/// <summary>
@@ -74,22 +66,16 @@ namespace Sony.RaldaVo.TextGen.Platform
 		/// </summary>
 		public void QueuePacket(IntPtr hwnd, Packet packet)
 		{
-			lock (sync)
-			{
-				List<Packet> queue;
-				if (queues.TryGetValue(hwnd, out queue))
-					queue.Add(packet);
-			}
+			List<Packet> queue;
+			if (queues.TryGetValue(hwnd, out queue))
+				queue.Add(packet);
 		}
 
 		public void FlushPackets(IntPtr hwnd)
 		{
-			lock (sync)
-			{
-				List<Packet> queue;
-				if (queues.TryGetValue(hwnd, out queue))
-					queue.Clear();
-			}
+			List<Packet> queue;
+			if (queues.TryGetValue(hwnd, out queue))
+				queue.Clear();
 		}
 
 		/// <summary>
@@ -97,35 +83,29 @@ namespace Sony.RaldaVo.TextGen.Platform
 		/// </summary>
 		public Packet FirstLbuttonPacket(IntPtr hwnd)
 		{
-			lock (sync)
+			List<Packet> queue;
+			if (queues.TryGetValue(hwnd, out queue))
 			{
-				List<Packet> queue;
-				if (queues.TryGetValue(hwnd, out queue))
+				int index = queue.FindIndex(delegate(Packet p) { return (p.Buttons & 1) != 0; });
+				if (index >= 0)
 				{
-					int index = queue.FindIndex(delegate(Packet p) { return (p.Buttons & 1) != 0; });
-					if (index >= 0)
-					{
-						Packet packet = queue[index];
-						queue.RemoveRange(0, index + 1);
-						return packet;
-					}
+					Packet packet = queue[index];
+					queue.RemoveRange(0, index + 1);
+					return packet;
 				}
-				return null;
 			}
+			return null;
 		}
 
 		public Packet[] GetPackets(IntPtr hwnd)
 		{
-			lock (sync)
-			{
-				List<Packet> queue;
-				if (!queues.TryGetValue(hwnd, out queue))
-					return new Packet[0];
+			List<Packet> queue;
+			if (!queues.TryGetValue(hwnd, out queue))
+				return new Packet[0];
 
-				Packet[] packets = queue.ToArray();
-				queue.Clear();
-				return packets;
-			}
+			Packet[] packets = queue.ToArray();
+			queue.Clear();
+			return packets;
 		}
 		#endregion Implementation
 	}

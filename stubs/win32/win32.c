@@ -26,17 +26,9 @@ typedef struct
     RECT rcArea;
 } CANDIDATEFORM;
 
-typedef struct
-{
-    uint32_t dwStyle;
-    POINT ptCurrentPos;
-    RECT rcArea;
-} COMPOSITIONFORM;
-
 _Static_assert(sizeof(CANDIDATEFORM) == 32, "CANDIDATEFORM size");
-_Static_assert(sizeof(COMPOSITIONFORM) == 28, "COMPOSITIONFORM size");
 
-/* user32: windows, focus, keyboard, caret */
+/* user32: windows, keyboard */
 
 intptr_t SendMessage(HANDLE_T hwnd, int32_t msg, intptr_t wParam, intptr_t lParam)
 {
@@ -53,20 +45,6 @@ HANDLE_T GetForegroundWindow(void)
     return 0;
 }
 
-HANDLE_T GetFocus(void)
-{
-    return 0;
-}
-
-void SetFocus(HANDLE_T hwnd)
-{
-}
-
-BOOL IsWindow(HANDLE_T hwnd)
-{
-    return FALSE;
-}
-
 void mouse_event(int32_t dwFlags, int32_t dx, int32_t dy, int32_t cButtons, intptr_t dwExtraInfo)
 {
 }
@@ -76,53 +54,15 @@ HANDLE_T GetKeyboardLayout(uint32_t threadId)
     return 0x04110411;
 }
 
-static HANDLE_T caretHwnd;
-static int32_t caretX, caretY, caretWidth, caretHeight;
-static BOOL caretVisible;
-
-BOOL CreateCaret(HANDLE_T hwnd, HANDLE_T hBitmap, int32_t nWidth, int32_t nHeight)
-{
-    caretHwnd = hwnd;
-    caretWidth = nWidth;
-    caretHeight = nHeight;
-    caretVisible = FALSE;
-    return TRUE;
-}
-
-BOOL SetCaretPos(int32_t x, int32_t y)
-{
-    caretX = x;
-    caretY = y;
-    return TRUE;
-}
-
-BOOL ShowCaret(HANDLE_T hwnd)
-{
-    caretVisible = TRUE;
-    return TRUE;
-}
-
-BOOL HideCaret(HANDLE_T hwnd)
-{
-    caretVisible = FALSE;
-    return TRUE;
-}
-
 /* comctl32: image list drag */
 
 static BOOL dragBegun, dragEntered;
-static HANDLE_T dragImageList, dragLockHwnd;
-static int32_t dragIndex, dragHotspotX, dragHotspotY, dragX, dragY;
 
 BOOL ImageList_BeginDrag(HANDLE_T himlTrack, int32_t iTrack, int32_t dxHotspot, int32_t dyHotspot)
 {
     if (dragBegun)
         return FALSE;
     dragBegun = TRUE;
-    dragImageList = himlTrack;
-    dragIndex = iTrack;
-    dragHotspotX = dxHotspot;
-    dragHotspotY = dyHotspot;
     return TRUE;
 }
 
@@ -131,19 +71,12 @@ BOOL ImageList_DragEnter(HANDLE_T hwndLock, int32_t x, int32_t y)
     if (!dragBegun)
         return FALSE;
     dragEntered = TRUE;
-    dragLockHwnd = hwndLock;
-    dragX = x;
-    dragY = y;
     return TRUE;
 }
 
 BOOL ImageList_DragMove(int32_t x, int32_t y)
 {
-    if (!dragBegun || !dragEntered)
-        return FALSE;
-    dragX = x;
-    dragY = y;
-    return TRUE;
+    return dragBegun && dragEntered;
 }
 
 BOOL ImageList_DragLeave(HANDLE_T hwndLock)
@@ -151,15 +84,12 @@ BOOL ImageList_DragLeave(HANDLE_T hwndLock)
     if (!dragBegun)
         return FALSE;
     dragEntered = FALSE;
-    dragLockHwnd = 0;
     return TRUE;
 }
 
 void ImageList_EndDrag(void)
 {
     dragBegun = dragEntered = FALSE;
-    dragImageList = dragLockHwnd = 0;
-    dragIndex = dragHotspotX = dragHotspotY = dragX = dragY = 0;
 }
 
 /* Imm32: input contexts */
@@ -186,7 +116,6 @@ typedef struct
     uint32_t conversion;
     uint32_t sentence;
     CANDIDATEFORM candidate[4];
-    COMPOSITIONFORM composition;
     uint16_t compStr[MAX_CHARS];
     uint8_t compAttr[MAX_CHARS];
     int32_t compLen;
@@ -367,24 +296,6 @@ BOOL ImmNotifyIME(HANDLE_T hIMC, uint32_t action, uint32_t index, uint32_t value
     return TRUE;
 }
 
-BOOL ImmSetCompositionWindow(HANDLE_T hIMC, const COMPOSITIONFORM *form)
-{
-    CONTEXT *ctx = FromHandle(hIMC);
-    if (ctx == NULL || form == NULL)
-        return FALSE;
-    ctx->composition = *form;
-    return TRUE;
-}
-
-BOOL ImmGetCompositionWindow(HANDLE_T hIMC, COMPOSITIONFORM *form)
-{
-    CONTEXT *ctx = FromHandle(hIMC);
-    if (ctx == NULL || form == NULL)
-        return FALSE;
-    *form = ctx->composition;
-    return TRUE;
-}
-
 BOOL ImmSetCandidateWindow(HANDLE_T hIMC, const CANDIDATEFORM *form)
 {
     CONTEXT *ctx = FromHandle(hIMC);
@@ -402,9 +313,4 @@ BOOL ImmGetCandidateWindow(HANDLE_T hIMC, uint32_t dwIndex, CANDIDATEFORM *form)
     *form = ctx->candidate[dwIndex];
     form->dwIndex = dwIndex;
     return TRUE;
-}
-
-BOOL ImmIsUIMessage(HANDLE_T hwnd, uint32_t msg, intptr_t wParam, intptr_t lParam)
-{
-    return FALSE;
 }
