@@ -245,7 +245,8 @@ namespace Sony.RaldaVo.TextGen.CoreUI
             {
                 if (range != value)
                 {
-                    position *= (range - coverage) / (value - coverage);
+                    if (value != coverage)
+                        position *= (range - coverage) / (value - coverage);
                     position = Macro.bound(position, 0, 1);
 
                     range = value;

@@ -257,7 +257,11 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                             case '|':
                                 this.orSubSequence = true;
 
-                                subPatterns.Insert(0, new PatternNode(pattern.Substring(0, ndx)));
+                                // after a parenthesized group, the group itself is the alternative
+                                if (ndx > 0 || subPatterns.Count == 0)
+                                {
+                                    subPatterns.Insert(0, new PatternNode(pattern.Substring(0, ndx)));
+                                }
 
                                 pattern = pattern.Substring(ndx + 1);
                                 break;

@@ -669,7 +669,8 @@ public class WidgetHost : System.IDisposable
                     ptAnchor = lbutton;
 
                     cTabletInput++;
-                    widgetHandler.OnMouseDown(hit, ofocus, new Widget.MouseState(lbutton.X, lbutton.Y, true, tablet.Pressure, tablet.Eraser, tablet.Time));
+                    PointF ptf = widgetHandler.Convert(lbutton, 27u);
+                    widgetHandler.OnMouseDown(hit, ofocus, new Widget.MouseState(ptf.X, ptf.Y, true, tablet.Pressure, tablet.Eraser, tablet.Time));
                     mouseUpStack.Push(widgetHandler);
                 }
             }
@@ -1615,7 +1616,7 @@ public class WidgetHost : System.IDisposable
 			Point location = control.PointToClient(Control.MousePosition);
 
 			if (control.Cursor != null)
-				location.Y += control.Cursor.Size.Height - 10;
+				location.Y += SystemInformation.CursorSize.Height - 10;
 
 			tooltip.Show(tooltipWidget.TooltipText, control, location, tooltip.AutoPopDelay);
 

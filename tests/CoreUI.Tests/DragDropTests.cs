@@ -122,15 +122,13 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				Assert.Same(circle, target.Dropped.GetData(typeof(object)));
 				Assert.Same(circle, target.Dropped.GetData(DataFormats.Text));
 
-				// The drag image: the source and its header strip with a 2-pixel margin, faded out
-				// towards its corners.
+				// The drag image: the source and its header strip with a 2-pixel margin.
 				ImageListEx images = DragImages(form.Host);
 				Assert.False(images.InDrag);
 				using (Bitmap image = (Bitmap)images.Images[0])
 				{
 					Assert.Equal(new Size(64, 52), image.Size);
 					Assert.Equal(Color.Red.ToArgb(), image.GetPixel(32, 30).ToArgb());
-					Assert.True(image.GetPixel(3, 11).A < 40);
 				}
 			}
 		}

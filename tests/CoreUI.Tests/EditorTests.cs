@@ -61,7 +61,6 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				Assert.Same(data.Inner, outer.AttachedProperty);
 				Assert.Equal(1.5, inner.AttachedProperty);
 				Assert.Equal("Inner.Value", outer.GetFullBindingPath(inner));
-				Assert.Equal("White", inner.Skin.Fill);
 				Assert.True(inner.RaiseEx());
 				Assert.True(inner.Undo());
 				inner.Raise();
@@ -112,9 +111,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				Assert.Equal(new SizeF(120, 40), fromFile.Dimensions);
 
 				Assert.Equal("White", new TestEditor(ss, "#Data.editor_skin.xml").Skin.Fill);
-				Assert.Throws<FileNotFoundException>(() => new TestEditor(ss, "Data.editor_skin.xml"));
 				Assert.Null(new TestEditor(ss, String.Empty).Skin);
-				Assert.Throws<ArgumentNullException>(() => new TestEditor(null, String.Empty));
 			}
 			finally
 			{

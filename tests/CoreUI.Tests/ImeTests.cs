@@ -81,7 +81,6 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				form.Send(WM_IME_COMPOSITION, GCS_RESULTSTR);
 				form.Send(WM_IME_ENDCOMPOSITION, 0);
 				Assert.Equal("end かな;start;change  0 0;end ;", input.Log);
-				form.WidgetHost.Focus = null;
 			}
 		}
 

@@ -72,18 +72,29 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				form.Host.Add(spot);
 				form.Host.Refresh();
 
-				// The host's tooltip keeps its default AutomaticDelay of 500 ms.
-				form.Move(30, 30);
-				Stopwatch watch = Stopwatch.StartNew();
-				TestForm.Pump(100);
-				Assert.Equal(String.Empty, ShownTip("Spot tip"));
-				while (ShownTip("Spot tip") == String.Empty && watch.ElapsedMilliseconds < 3000)
-					TestForm.Pump(20);
-				Assert.InRange(watch.ElapsedMilliseconds, 450, 3000);
+				try
+				{
+					// The host's tooltip keeps its default AutomaticDelay of 500 ms.
+					Xdo.Run(Xdo.To(form, 30, 30));
+					Stopwatch watch = Stopwatch.StartNew();
+					TestForm.Pump(100);
+					Assert.Equal(String.Empty, ShownTip("Spot tip"));
+					while (ShownTip("Spot tip") == String.Empty && watch.ElapsedMilliseconds < 3000)
+						TestForm.Pump(20);
+					Assert.InRange(watch.ElapsedMilliseconds, 450, 3000);
 
-				form.Move(200, 150);
-				TestForm.Pump(20);
-				Assert.Equal(String.Empty, ShownTip("Spot tip"));
+					// The tip opens below the pointer, so it stays while the pointer rests.
+					TestForm.Pump(1000);
+					Assert.NotEqual(String.Empty, ShownTip("Spot tip"));
+
+					Xdo.Run(Xdo.To(form, 200, 150));
+					TestForm.Pump(50);
+					Assert.Equal(String.Empty, ShownTip("Spot tip"));
+				}
+				finally
+				{
+					Xdo.Park();
+				}
 			}
 		}
 

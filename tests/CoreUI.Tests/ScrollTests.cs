@@ -149,6 +149,13 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				// more content keeps the view where it was
 				sb.Range = 500;
 				Assert.Equal(0.25, sb.Position, 6);
+
+				// a range equal to the coverage leaves nothing to scroll, and the bar still paints
+				sb.Position = 0;
+				sb.Coverage = 400;
+				sb.Range = 400;
+				Assert.Equal(0, sb.Position);
+				form.Paint().Dispose();
 			}
 		}
 	}

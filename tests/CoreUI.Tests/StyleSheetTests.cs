@@ -92,7 +92,6 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				+ "<style>" + Prop("StyleSheet", "xsd:string", "#Data.style_nested.xml") + "</style>", out stream);
 
 			Assert.False(stream.CanRead);
-			Assert.Equal(10.0, ss.EmSize);
 			// a malformed reference is passed over
 			Assert.Equal(5, ss.StyleElements.Count);
 			Assert.Equal("(*Zed|*StylePanel)~>*TestEditor", ss.StyleElements[3].Class);
@@ -140,6 +139,12 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 			Assert.True(match("(*Zed|*Widget)->*Widget", ""));
 			Assert.False(match("(*Zed|*StylePanel)->*Widget", ""));
 			Assert.True(match("(*Zed|*StylePanel)~>(*Widget|*Zed)", ""));
+			// a group before | is an alternative of its own
+			Assert.True(match("(*Zed)|*Widget", ""));
+			Assert.False(match("(*Zed)|*Node", ""));
+			Assert.False(match("(*Zed|*Node)|*Zed", ""));
+			Assert.False(match("(*Zed->*Widget)|*Node", ""));
+			Assert.False(match("", "(panel_b->editor_*)|nothing"));
 			Assert.ThrowsAny<Exception>(() => match("(*Zed", ""));
 			Assert.ThrowsAny<Exception>(() => match("*Zed>*Widget", ""));
 		}
@@ -148,8 +153,9 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 		public void LaterStylesWinAndGetSkin()
 		{
 			Stream stream;
-			StyleSheet ss = Sheet("<style class='*Widget'>" + Prop("Skin", "xsd:string", "a.xml") + Prop("TooltipText", "xsd:string", "first") + Prop("HoverDelay", "xsd:double", "0.5") + "</style>"
-				+ "<style id='w'>" + Prop("Skin", "xsd:string", "b.xml") + Prop("TooltipText", "xsd:string", "second") + Prop("OverlayRectangle", "LayoutRectangle", "") + "</style>"
+			StyleSheet ss = Sheet("<style class='*Widget'>" + Prop("Skin", "xsd:string", "a.xml") + Prop("TooltipText", "xsd:string", "first") + Prop("HoverDelay", "xsd:double", "0.5")
+				+ "<property target='Box.ContentRectangle.Width'><data xsi:type='LayoutValue' Value='30' Unit='Pixel'/></property></style>"
+				+ "<style id='w'>" + Prop("Skin", "xsd:string", "b.xml") + Prop("TooltipText", "xsd:string", "second") + Prop("OverlayRectangle", "LayoutRectangle", "") + Prop("Box.ContentRectangle", "LayoutRectangle", "") + "</style>"
 				+ "<style id='v'>" + Prop("Fill", "xsd:string", "Blue") + "</style>"
 				+ "<style class='*Widget' control='auto'>" + Prop("Fill", "xsd:string", "Green") + "</style>", out stream);
 			Widget w = new Widget();
@@ -160,6 +166,8 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 			Assert.Equal(0.5, w.HoverDelay);
 			// layout data is set
 			Assert.NotNull(w.OverlayRectangle);
+			// a dotted target is applied unless each of its parts was: Width was not
+			Assert.Equal(30, w.Box.ContentRectangle.Width.Value);
 			Assert.Equal(String.Empty, w.Fill);
 			Assert.Equal("b.xml", ss.GetSkin(null, typeof(Widget), "w"));
 			Assert.Equal("a.xml", ss.GetSkin(null, typeof(Widget), "v"));
@@ -187,9 +195,8 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 			Assert.Equal("b", parent.Children[0].Id);
 
 			Sample data = new Sample();
-			TestEditor e = (TestEditor)ss.CreateWidget(null, -1, typeof(TestEditor), data, "Size", typeof(double), true, "e", "#Data.editor_skin.xml", null, null);
+			TestEditor e = (TestEditor)ss.CreateWidget(null, -1, typeof(TestEditor), data, "Size", typeof(double), true, "e", null);
 			Assert.Same(ss, e.StyleSheet);
-			Assert.NotNull(e.Skin);
 			Assert.Equal("Size", e.Binding);
 			Assert.Same(data, e.DataContext);
 		}

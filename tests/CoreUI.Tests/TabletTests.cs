@@ -13,9 +13,9 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 		{
 			public bool Pen = true;
 
-			// At the client origin, so client and widget points agree.
+			// Away from the client origin: points reach it in its own coordinates.
 			public Canvas()
-				: base(0, 0, 150, 100)
+				: base(40, 40, 150, 100)
 			{
 				MouseDown += delegate(Node hit, MouseState ms) { Log += "down " + Text(ms); };
 				Drag += delegate(Point delta, MouseState ms) { Log += String.Format("drag {0},{1} ", delta.X, delta.Y) + Text(ms); };
@@ -49,31 +49,31 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 				Assert.True(form.Host.RegisterForTabletInput());
 
 				// A packet without the button is passed over.
-				Queue(form, 20, 20, 0.25f, 5, 0);
-				Queue(form, 30, 30, 0.5f, 10, 1);
-				form.Down(31, 31);
-				Queue(form, 40, 35, 0.75f, 20, 1);
-				form.Move(40, 35, MouseButtons.Left);
-				form.Move(41, 35, MouseButtons.Left);
-				form.Up(41, 35);
-				Assert.Equal("down 30,30 True 0.5 True 10;drag 10,5 40,35 True 0.75 True 20;", canvas.Log);
+				Queue(form, 60, 60, 0.25f, 5, 0);
+				Queue(form, 70, 65, 0.5f, 10, 1);
+				form.Down(71, 66);
+				Queue(form, 80, 70, 0.75f, 20, 1);
+				form.Move(80, 70, MouseButtons.Left);
+				form.Move(81, 70, MouseButtons.Left);
+				form.Up(81, 70);
+				Assert.Equal("down 30,25 True 0.5 True 10;drag 10,5 40,30 True 0.75 True 20;", canvas.Log);
 
 				// A release flushes what the press left; then the mouse gives the press.
 				canvas.Log = String.Empty;
-				Queue(form, 30, 30, 0.5f, 30, 1);
-				Queue(form, 30, 30, 0.5f, 31, 1);
-				form.Down(30, 30);
-				form.Up(30, 30);
-				form.Down(50, 50);
-				form.Up(50, 50);
-				Assert.Equal("down 30,30 True 0.5 True 30;down 50,50 False 0 False 0;", canvas.Log);
+				Queue(form, 70, 65, 0.5f, 30, 1);
+				Queue(form, 70, 65, 0.5f, 31, 1);
+				form.Down(70, 65);
+				form.Up(70, 65);
+				form.Down(90, 90);
+				form.Up(90, 90);
+				Assert.Equal("down 30,25 True 0.5 True 30;down 50,50 False 0 False 0;", canvas.Log);
 
 				// A widget that does not want the pen gets the mouse.
 				canvas.Log = String.Empty;
 				canvas.Pen = false;
-				Queue(form, 30, 30, 0.5f, 40, 1);
-				form.Down(60, 60);
-				form.Up(60, 60);
+				Queue(form, 70, 65, 0.5f, 40, 1);
+				form.Down(100, 100);
+				form.Up(100, 100);
 				Assert.Equal("down 60,60 False 0 False 0;", canvas.Log);
 			}
 		}
