@@ -1,9 +1,12 @@
 /*
  * Stand-in for the Windows API calls (user32, comctl32, Imm32) that Popup.cs,
  * ImageListEx.cs and ImeManager.cs import, for running under Mono on Linux.
- * It behaves as a machine with no other windows and a simple IME whose
- * composition string is set through ImmSetCompositionStringW.
+ * Messages and the focus go through Mono's Windows Forms driver (XplatUI),
+ * reached with the embedding API of the running mono; mouse_event presses
+ * the left button through XTest. It keeps the image list's drag state and a
+ * simple IME whose composition string is set through ImmSetCompositionStringW.
  */
+#include <dlfcn.h>
 #include <stdint.h>
 #include <string.h>
 
@@ -30,23 +33,83 @@ _Static_assert(sizeof(CANDIDATEFORM) == 32, "CANDIDATEFORM size");
 
 /* user32: windows, keyboard */
 
+/* Calls the static method of Mono's System.Windows.Forms.XplatUI; returns its unboxed result, or NULL. */
+static void *XplatUI(const char *name, int count, void **args)
+{
+    static void *klass;
+    static void *(*methodFromName)(void *, const char *, int);
+    static void *(*invoke)(void *, void *, void **, void **);
+    static void *(*unbox)(void *);
+    void *method, *result, *exc = NULL;
+    if (klass == NULL)
+    {
+        void *(*imageLoaded)(const char *) = dlsym(RTLD_DEFAULT, "mono_image_loaded");
+        void *(*classFromName)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
+        void *image = imageLoaded && classFromName ? imageLoaded("System.Windows.Forms") : NULL;
+        methodFromName = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+        invoke = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+        unbox = dlsym(RTLD_DEFAULT, "mono_object_unbox");
+        klass = image && methodFromName && invoke && unbox ? classFromName(image, "System.Windows.Forms", "XplatUI") : NULL;
+        if (klass == NULL)
+            return NULL;
+    }
+    method = methodFromName(klass, name, count);
+    result = method ? invoke(method, NULL, args, &exc) : NULL;
+    return result && exc == NULL ? unbox(result) : NULL;
+}
+
+/* The message reaches the window's WndProc before the call returns. */
 intptr_t SendMessage(HANDLE_T hwnd, int32_t msg, intptr_t wParam, intptr_t lParam)
 {
-    return 0;
+    void *args[] = { &hwnd, &msg, &wParam, &lParam };
+    intptr_t *result = XplatUI("SendMessage", 4, args);
+    return result ? *result : 0;
 }
 
+/* The message goes to the window's queue; the message loop hands it to the WndProc. */
 BOOL PostMessage(HANDLE_T hwnd, int32_t msg, intptr_t wParam, intptr_t lParam)
 {
-    return hwnd != 0;
+    void *args[] = { &hwnd, &msg, &wParam, &lParam };
+    uint8_t *result = hwnd != 0 ? XplatUI("PostMessage", 4, args) : NULL;
+    return result ? *result : FALSE;
 }
 
+/* The top-level window around the control that holds the keyboard focus, 0 when none does. */
 HANDLE_T GetForegroundWindow(void)
 {
-    return 0;
+    HANDLE_T *result = XplatUI("GetFocus", 0, NULL), hwnd = result ? *result : 0;
+    uint8_t withOwner = FALSE;
+    void *args[] = { &hwnd, &withOwner };
+    while (hwnd != 0 && (result = XplatUI("GetParent", 2, args)) != NULL && *result != 0)
+        hwnd = *result;
+    return hwnd;
 }
 
+#define MOUSEEVENTF_LEFTDOWN 0x02
+#define MOUSEEVENTF_LEFTUP 0x04
+
+/* The left button goes down or up at the pointer, as a person presses it (XTest); without
+   MOUSEEVENTF_MOVE, Windows ignores dx and dy too. */
 void mouse_event(int32_t dwFlags, int32_t dx, int32_t dy, int32_t cButtons, intptr_t dwExtraInfo)
 {
+    static void *display;
+    static int (*fakeButton)(void *, unsigned int, BOOL, unsigned long);
+    static int (*sync)(void *, BOOL);
+    if (display == NULL)
+    {
+        void *x11 = dlopen("libX11.so.6", RTLD_NOW), *xtst = dlopen("libXtst.so.6", RTLD_NOW);
+        void *(*openDisplay)(const char *) = x11 ? dlsym(x11, "XOpenDisplay") : NULL;
+        sync = x11 ? dlsym(x11, "XSync") : NULL;
+        fakeButton = xtst ? dlsym(xtst, "XTestFakeButtonEvent") : NULL;
+        display = openDisplay && sync && fakeButton ? openDisplay(NULL) : NULL;
+        if (display == NULL)
+            return;
+    }
+    if (dwFlags & MOUSEEVENTF_LEFTDOWN)
+        fakeButton(display, 1, TRUE, 0);
+    if (dwFlags & MOUSEEVENTF_LEFTUP)
+        fakeButton(display, 1, FALSE, 0);
+    sync(display, FALSE);
 }
 
 HANDLE_T GetKeyboardLayout(uint32_t threadId)

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -43,18 +45,47 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 					Xdo.Park();
 				}
 
-				dismissed.Clear();
-				using (Form form = new Form())
+				// A plain close posts the focus-restore message, which gives the widget its focus back in the
+				// message loop; WM_ACTIVATEAPP (0x1C, wParam 0) sent to the foreground form closes the popup.
+				using (WidgetHostForm host = new WidgetHostForm())
 				{
-					new Popup(form, handler).Show(owner.PointToScreen(Point.Empty), new Size(150, 90), owner.Handle, WidgetHost.FocusRestoreMsg);
-					TestForm.Pump(20);
-					form.Close();
-					Assert.Equal(new bool[] { false }, dismissed);
+					Spot spot = new Spot(10, 10, 60, 40);
+					host.Show();
+					host.WidgetHost.Add(spot);
+					host.WidgetHost.DefaultWidget = spot;
+					host.WidgetHost.Focus = spot;
+					foreach (bool external in new bool[] { false, true })
+					{
+						dismissed.Clear();
+						Form form = new Form();
+						new Popup(form, handler).Show(host.PointToScreen(Point.Empty), new Size(150, 90), host.Handle, WidgetHost.FocusRestoreMsg);
+						TestForm.Pump(20);
+						Assert.Null(host.WidgetHost.Focus);
+						if (external)
+							typeof(Popup).GetMethod("SendMessage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { host.Handle, 0x1C, IntPtr.Zero, IntPtr.Zero });
+						else
+							form.Close();
+						Assert.Equal(new bool[] { external }, dismissed);
+						Assert.True(form.IsDisposed);
+						Assert.Null(host.WidgetHost.Focus);
+						TestForm.Pump(20);
+						Assert.Same(external ? null : spot, host.WidgetHost.Focus);
+					}
 				}
 
-				// The stand-in takes the synthesized press and release.
-				Popup.MouseEvent(new Point(5, 5), true);
-				Popup.MouseEvent(new Point(5, 5), false);
+				// mouse_event presses and releases the left button at the real pointer.
+				Probe probe = new Probe("p", 20, 20, 60, 40, "Red");
+				owner.Host.Add(probe);
+				owner.Paint();
+				Xdo.Run(Xdo.To(owner, 50, 50));
+				TestForm.Pump(50);
+				probe.Take();
+				Popup.MouseEvent(Point.Empty, true);
+				TestForm.Pump(50);
+				Popup.MouseEvent(Point.Empty, false);
+				TestForm.Pump(50);
+				Xdo.Park();
+				Assert.StartsWith("down p 30,30|click p", probe.Take());
 			}
 		}
 	}
