@@ -244,7 +244,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 
         public virtual bool ExternalUpdate(string binding)
         {
-            if (binding.StartsWith(Binding))
+            if (binding.StartsWith((Binding == null) ? string.Empty : Binding))
             {
                 OnDataContextChange(true); // update without state change
                 return true;

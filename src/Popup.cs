@@ -35,10 +35,15 @@ namespace Sony.RaldaVo.TextGen.CoreUI
         private const int MOUSEEVENTF_LEFTUP = 0x04; 
         private const int MOUSEEVENTF_RIGHTDOWN = 0x08; 
         private const int MOUSEEVENTF_RIGHTUP = 0x10; 
+        private const int MOUSEEVENTF_MOVE = 0x01;
+        private const int MOUSEEVENTF_ABSOLUTE = 0x8000;
 
         public static void MouseEvent(Point pt, bool down)
         {
-            mouse_event(down ? MOUSEEVENTF_LEFTDOWN : MOUSEEVENTF_LEFTUP, pt.X, pt.Y, 0, IntPtr.Zero);
+            // absolute coordinates run from 0 to 65535 across the primary screen
+            Size screen = Screen.PrimaryScreen.Bounds.Size;
+            mouse_event((down ? MOUSEEVENTF_LEFTDOWN : MOUSEEVENTF_LEFTUP) | MOUSEEVENTF_MOVE | MOUSEEVENTF_ABSOLUTE,
+                (pt.X * 65536 + screen.Width - 1) / screen.Width, (pt.Y * 65536 + screen.Height - 1) / screen.Height, 0, IntPtr.Zero);
         }
 
         public delegate void PopupDismissedHandler(Object sender, Form popupForm, bool external);
@@ -206,7 +211,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                 if ((int)m.WParam == 0)
                 {
                     Close(true);
-                    PostMessage(this.Handle, 0x86, IntPtr.Zero, IntPtr.Zero);
+                    PostMessage(foregroundWindow, 0x86, IntPtr.Zero, IntPtr.Zero);
                     return;
 
                 }

@@ -517,9 +517,9 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 
         private void ApplyStyle(Tags tagsApplied, Object obj, StyleElement style)
         {
-            try
+            foreach (XmlBinding binding in style.Properties)
             {
-                foreach (XmlBinding binding in style.Properties)
+                try
                 {
                     if (!binding.IsConstructorBinding && !tagsApplied.Contains(binding.Target))
                     {
@@ -540,9 +540,9 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                         tagsApplied.AddTags(binding.Target);
                     }
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception)
+                {
+                }
             }
         }
 

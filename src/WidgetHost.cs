@@ -947,6 +947,9 @@ public class WidgetHost : System.IDisposable
 				widgetHandler = ContainingWidget(this.hit);
 				widgetHandler.OnMouseLeave(null);
 				widgetHandler.Invalidate();
+
+				this.hit = null;
+				subhit = null;
 			}
 		}
 	}
@@ -1571,13 +1574,13 @@ public class WidgetHost : System.IDisposable
 	public System.Timers.Timer GetManagedTimer(double interval, bool autoreset, bool start, ElapsedEventHandler handler)
 	{
 		// Returns null after Close. Timers are synchronized to the control and kept in
-		// managedTimers so Close can stop them; each fires once per Start.
+		// managedTimers so Close can stop them.
 		if (timer == null)
 			return null;
 
 		System.Timers.Timer _timer = new System.Timers.Timer();
 		_timer.Interval = interval;
-		_timer.AutoReset = false;
+		_timer.AutoReset = autoreset;
 		_timer.SynchronizingObject = control;
 		if (handler != null)
 			_timer.Elapsed += handler;

@@ -2,8 +2,8 @@
  * Stand-in for the Windows API calls (user32, comctl32, Imm32) that Popup.cs,
  * ImageListEx.cs and ImeManager.cs import, for running under Mono on Linux.
  * Messages and the focus go through Mono's Windows Forms driver (XplatUI),
- * reached with the embedding API of the running mono; mouse_event presses
- * the left button through XTest. It keeps the image list's drag state and a
+ * reached with the embedding API of the running mono; mouse_event moves the
+ * pointer and presses the left button through XTest. It keeps the image list's drag state and a
  * simple IME whose composition string is set through ImmSetCompositionStringW.
  */
 #include <dlfcn.h>
@@ -85,26 +85,35 @@ HANDLE_T GetForegroundWindow(void)
     return hwnd;
 }
 
+#define MOUSEEVENTF_MOVE 0x01
 #define MOUSEEVENTF_LEFTDOWN 0x02
 #define MOUSEEVENTF_LEFTUP 0x04
+#define MOUSEEVENTF_ABSOLUTE 0x8000
 
-/* The left button goes down or up at the pointer, as a person presses it (XTest); without
-   MOUSEEVENTF_MOVE, Windows ignores dx and dy too. */
+/* The pointer moves to an absolute point (0 to 65535 across the screen), then the left button
+   goes down or up there, as a person presses it (XTest). */
 void mouse_event(int32_t dwFlags, int32_t dx, int32_t dy, int32_t cButtons, intptr_t dwExtraInfo)
 {
     static void *display;
     static int (*fakeButton)(void *, unsigned int, BOOL, unsigned long);
+    static int (*fakeMotion)(void *, int, int, int, unsigned long);
+    static int (*width)(void *, int), (*height)(void *, int);
     static int (*sync)(void *, BOOL);
     if (display == NULL)
     {
         void *x11 = dlopen("libX11.so.6", RTLD_NOW), *xtst = dlopen("libXtst.so.6", RTLD_NOW);
         void *(*openDisplay)(const char *) = x11 ? dlsym(x11, "XOpenDisplay") : NULL;
         sync = x11 ? dlsym(x11, "XSync") : NULL;
+        width = x11 ? dlsym(x11, "XDisplayWidth") : NULL;
+        height = x11 ? dlsym(x11, "XDisplayHeight") : NULL;
         fakeButton = xtst ? dlsym(xtst, "XTestFakeButtonEvent") : NULL;
-        display = openDisplay && sync && fakeButton ? openDisplay(NULL) : NULL;
+        fakeMotion = xtst ? dlsym(xtst, "XTestFakeMotionEvent") : NULL;
+        display = openDisplay && sync && width && height && fakeButton && fakeMotion ? openDisplay(NULL) : NULL;
         if (display == NULL)
             return;
     }
+    if ((dwFlags & MOUSEEVENTF_MOVE) && (dwFlags & MOUSEEVENTF_ABSOLUTE))
+        fakeMotion(display, 0, (int)((int64_t)dx * width(display, 0) / 65536), (int)((int64_t)dy * height(display, 0) / 65536), 0);
     if (dwFlags & MOUSEEVENTF_LEFTDOWN)
         fakeButton(display, 1, TRUE, 0);
     if (dwFlags & MOUSEEVENTF_LEFTUP)

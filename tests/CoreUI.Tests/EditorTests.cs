@@ -92,6 +92,10 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 			Assert.Equal(updates, child.Updates);
 			Assert.True(child.ExternalUpdate("Inner.Value"));
 			Assert.Equal(updates + 1, child.Updates);
+
+			// an editor made for no property shows its whole data context, so any update reaches it
+			TestEditor whole = (TestEditor)ss.CreateWidget(null, -1, typeof(TestEditor), new Sample(), null, typeof(Sample), true, "w", null);
+			Assert.True(whole.ExternalUpdate("Size"));
 		}
 
 		[Fact]

@@ -9,6 +9,18 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 {
 	public class PopupTests
 	{
+		class NcActivateSpy : IMessageFilter
+		{
+			public List<IntPtr> To = new List<IntPtr>();
+
+			public bool PreFilterMessage(ref Message m)
+			{
+				if (m.Msg == 0x86 && m.WParam == IntPtr.Zero)
+					To.Add(m.HWnd);
+				return false;
+			}
+		}
+
 		[Fact]
 		public void PopupClosesOnPressOutsideOrOnClose()
 		{
@@ -61,6 +73,8 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 						new Popup(form, handler).Show(host.PointToScreen(Point.Empty), new Size(150, 90), host.Handle, WidgetHost.FocusRestoreMsg);
 						TestForm.Pump(20);
 						Assert.Null(host.WidgetHost.Focus);
+						NcActivateSpy spy = new NcActivateSpy();
+						Application.AddMessageFilter(spy);
 						if (external)
 							typeof(Popup).GetMethod("SendMessage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { host.Handle, 0x1C, IntPtr.Zero, IntPtr.Zero });
 						else
@@ -69,23 +83,25 @@ namespace Sony.RaldaVo.TextGen.CoreUI.Tests
 						Assert.True(form.IsDisposed);
 						Assert.Null(host.WidgetHost.Focus);
 						TestForm.Pump(20);
+						Application.RemoveMessageFilter(spy);
 						Assert.Same(external ? null : spot, host.WidgetHost.Focus);
+						// leaving the application posts WM_NCACTIVATE(0) to the form that was in front
+						Assert.Equal(external, spy.To.Contains(host.Handle));
 					}
 				}
 
-				// mouse_event presses and releases the left button at the real pointer.
+				// mouse_event moves the real pointer to the point, then presses and releases the left button.
 				Probe probe = new Probe("p", 20, 20, 60, 40, "Red");
 				owner.Host.Add(probe);
 				owner.Paint();
-				Xdo.Run(Xdo.To(owner, 50, 50));
-				TestForm.Pump(50);
 				probe.Take();
-				Popup.MouseEvent(Point.Empty, true);
+				Point pt = owner.PointToScreen(new Point(50, 50));
+				Popup.MouseEvent(pt, true);
 				TestForm.Pump(50);
-				Popup.MouseEvent(Point.Empty, false);
+				Popup.MouseEvent(pt, false);
 				TestForm.Pump(50);
 				Xdo.Park();
-				Assert.StartsWith("down p 30,30|click p", probe.Take());
+				Assert.Contains("move 30,30|down p 30,30|click p", probe.Take());
 			}
 		}
 	}
