@@ -3,8 +3,9 @@
  * ImageListEx.cs and ImeManager.cs import, for running under Mono on Linux.
  * Messages and the focus go through Mono's Windows Forms driver (XplatUI),
  * reached with the embedding API of the running mono; mouse_event moves the
- * pointer and presses the left button through XTest. It keeps the image list's drag state and a
- * simple IME whose composition string is set through ImmSetCompositionStringW.
+ * pointer and presses the left button through XTest. It keeps the image
+ * list's drag state and a simple IME whose composition string is set through
+ * ImmSetCompositionStringW.
  */
 #include <dlfcn.h>
 #include <stdint.h>
