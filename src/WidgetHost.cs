@@ -202,15 +202,15 @@ public class WidgetHost : System.IDisposable
 	/// </summary>
 	public delegate void ClosingHandler();
 	/// <summary>
-	/// The accessors change the backing field az with a compare-and-swap loop: combine or remove
-	/// against a snapshot, then retry if another thread replaced az meanwhile, so concurrent
+	/// The accessors change the backing field closing with a compare-and-swap loop: combine or remove
+	/// against a snapshot, then retry if another thread replaced closing meanwhile, so concurrent
 	/// subscriptions are not lost.
 	/// </summary>
 	public event ClosingHandler Closing
 	{
 		add
 		{
-			ClosingHandler handler = az;
+			ClosingHandler handler = closing;
 			ClosingHandler newHandler;
 
 			do
@@ -218,16 +218,16 @@ public class WidgetHost : System.IDisposable
 				newHandler = handler;
 				ClosingHandler newclosing = (ClosingHandler)Delegate.Combine(newHandler, value);
 
-				// CompareExchange returns whatever az held; if that differs from the snapshot, the
+				// CompareExchange returns whatever closing held; if that differs from the snapshot, the
 				// store did not happen and the loop repeats with the newer value.
 				handler = System.Threading.Interlocked.CompareExchange<ClosingHandler>(
-					ref az, newclosing, newHandler);
+					ref closing, newclosing, newHandler);
 			} while (handler != newHandler);
 		}
 
 		remove
 		{
-			ClosingHandler handler = az;
+			ClosingHandler handler = closing;
 			ClosingHandler newHandler;
 
 			do
@@ -236,7 +236,7 @@ public class WidgetHost : System.IDisposable
 				ClosingHandler newevent = (ClosingHandler)Delegate.Remove(newHandler, value);
 
 				handler = System.Threading.Interlocked.CompareExchange<ClosingHandler>(
-					ref az, newevent, newHandler);
+					ref closing, newevent, newHandler);
 			} while (handler != newHandler);
 		}
 	}
@@ -266,9 +266,9 @@ public class WidgetHost : System.IDisposable
 			}
 			managedTimers.Clear();
 
-			// When every handler has been removed, az is null and nothing is called.
-			if (az != null)
-				az();
+			// When every handler has been removed, closing is null and nothing is called.
+			if (closing != null)
+				closing();
 
 			closed = true;
 		}
@@ -295,7 +295,7 @@ public class WidgetHost : System.IDisposable
 	/// instead of invalidating the control.
 	/// </summary>
 	UpdateHandler					update;
-	ClosingHandler					az;
+	ClosingHandler					closing;
 
 	/// <summary>
 	/// Creates the host for a widget base tree on the given control.
