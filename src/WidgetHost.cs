@@ -77,7 +77,7 @@ public class WidgetHost : System.IDisposable
 	/// coordinates are not sent as well, so a widget gets either pen data or mouse data.
 	/// </summary>
 	private int cTabletInput = 0;
-	private	Widget				widgetHost = new Widget();
+	private	Widget				rootWidget = new Widget();
 	/// <summary>
 	/// Node under the pointer when idle, or the pressed node during a press or drag.
 	/// </summary>
@@ -336,12 +336,12 @@ public class WidgetHost : System.IDisposable
 		this.update = update;
 		bool compositedControl = this.control.CanSelect;
 
-		this.widgetHost.Visible = true;
+		this.rootWidget.Visible = true;
 		// Focus and DefaultWidget accept only widgets whose Host is this object.
-		this.widgetHost.Host = this;
-		this.widgetHost.Invalidated		+= new Node.InvalidationHandler(widgetHost_Invalidated);
-		this.widgetHost.LayoutInvalidated += new Node.LayoutInvalidationHandler(widgetHost_LayoutInvalidated);
-		this.widgetHost.LayoutChanged += new Node.LayoutChangeHandler(widgetHost_LayoutChanged);
+		this.rootWidget.Host = this;
+		this.rootWidget.Invalidated		+= new Node.InvalidationHandler(rootWidget_Invalidated);
+		this.rootWidget.LayoutInvalidated += new Node.LayoutInvalidationHandler(rootWidget_LayoutInvalidated);
+		this.rootWidget.LayoutChanged += new Node.LayoutChangeHandler(rootWidget_LayoutChanged);
 
 		// The timeline's reference tick is the stopwatch reading at construction, so AnimationTime
 		// counts from here.
@@ -399,7 +399,7 @@ public class WidgetHost : System.IDisposable
 		timer.Start();
 	}
 
-	private void widgetHost_LayoutInvalidated(Node node)
+	private void rootWidget_LayoutInvalidated(Node node)
 	{
 		if (invalidateDisabled > 0)
 			return;
@@ -408,7 +408,7 @@ public class WidgetHost : System.IDisposable
 			invalidLayoutNodes.Add(node);
 	}
 
-	private void widgetHost_LayoutChanged(Node node)
+	private void rootWidget_LayoutChanged(Node node)
 	{
 		layoutChanges++;
 	}
@@ -427,7 +427,7 @@ public class WidgetHost : System.IDisposable
 	/// bounding box is computed; the area is converted with flags 75u, widened to whole pixels and
 	/// inflated by 3 on every side, so 10,10,20,20 becomes 7,7,26,26.
 	/// </summary>
-	private void widgetHost_Invalidated(Node node, RectangleF rectf, bool updateNow)
+	private void rootWidget_Invalidated(Node node, RectangleF rectf, bool updateNow)
 	{
 		if (invalidateDisabled > 0)
 			return;
@@ -559,7 +559,7 @@ public class WidgetHost : System.IDisposable
 				if (node.Visible)
 				{
 					Matrix2D mx = new Matrix2D();
-					node.ConcatenateNodeMatrices(mx, 91u, this.widgetHost);
+					node.ConcatenateNodeMatrices(mx, 91u, this.rootWidget);
 
 					Node n = node.onHittest(x, y, dropTest, mx);
 					if (n != null)
@@ -572,7 +572,7 @@ public class WidgetHost : System.IDisposable
 		if (this.modalWidget != null)
 			return modalWidget.OnHittest(x, y, false);
 		else
-			return this.widgetHost.OnHittest(x, y, false);
+			return this.rootWidget.OnHittest(x, y, false);
 	}
 
 	/// <summary>
@@ -961,11 +961,11 @@ public class WidgetHost : System.IDisposable
 		// An empty client area is skipped so the tree is never resized to nothing.
 		if (!rc.IsEmpty)
 		{
-			widgetHost.Resize(
+			rootWidget.Resize(
 				control.ClientRectangle.Width,
 				control.ClientRectangle.Height);
 
-			widgetHost.Invalidate();
+			rootWidget.Invalidate();
 			// Makes the next Draw rerun PrepForDraw for the new size.
 			layoutChanges++;
 		}
@@ -1365,12 +1365,12 @@ public class WidgetHost : System.IDisposable
 	{
 		get
 		{
-			return widgetHost.ByPassFilterNodes;
+			return rootWidget.ByPassFilterNodes;
 		}
 
 		set
 		{
-			widgetHost.ByPassFilterNodes = value;
+			rootWidget.ByPassFilterNodes = value;
 		}
 	}
 
@@ -1464,7 +1464,7 @@ public class WidgetHost : System.IDisposable
 	{
 		get
 		{
-			return this.widgetHost;
+			return this.rootWidget;
 		}
 	}
 
@@ -1736,8 +1736,8 @@ public class WidgetHost : System.IDisposable
 		{
 			RectangleF rectangleF = RectangleF.Empty;
 
-			// An empty rectangle makes widgetHost_Invalidated use the node's whole bounding box.
-			widgetHost_Invalidated(node, rectangleF, false);
+			// An empty rectangle makes rootWidget_Invalidated use the node's whole bounding box.
+			rootWidget_Invalidated(node, rectangleF, false);
 		}
 	}
 
@@ -1755,7 +1755,7 @@ public class WidgetHost : System.IDisposable
 		if (!rc.IsEmpty)
 		{
 			InvalidateNodes(invalidLayoutNodes);
-			widgetHost.Resize(
+			rootWidget.Resize(
 				control.ClientRectangle.Width,
 				control.ClientRectangle.Height);
 
@@ -1804,7 +1804,7 @@ public class WidgetHost : System.IDisposable
 	/// <param name="node"></param>
 	public void Add(Node node)
 	{
-		this.widgetHost.Add(node);
+		this.rootWidget.Add(node);
 	}
 
 	/// <summary>
@@ -1829,7 +1829,7 @@ public class WidgetHost : System.IDisposable
 		{
 			gs.PushMatrix();
 			gs.PushTextRenderingHint(System.Drawing.Text.TextRenderingHint.AntiAlias);
-			widgetHost.OnDraw(gs, true, true, 0, (float) this.isometric_separation);
+			rootWidget.OnDraw(gs, true, true, 0, (float) this.isometric_separation);
 			gs.PopTextRenderingHint();
 			gs.PopMatrix();
 		}
@@ -1869,13 +1869,13 @@ public class WidgetHost : System.IDisposable
 		{
 			// PrepForDraw gets a fresh state with the same matrix and refills topMostNodes.
 			GraphicsState gs2 = new GraphicsState(gs.Matrix);
-			this.widgetHost.PrepForDraw(gs2, topMostNodes);
+			this.rootWidget.PrepForDraw(gs2, topMostNodes);
 			this.layoutChanges = 0;
 		}
 
 		// The root is drawn first and topmost nodes after, each with its own matrix up to the root
 		// (flags 75u), so they appear on top.
-		widgetHost.OnDraw(gs, true, false, 0, 0);
+		rootWidget.OnDraw(gs, true, false, 0, 0);
 
 		if (topMostNodes.Count > 0)
 		{
@@ -1885,7 +1885,7 @@ public class WidgetHost : System.IDisposable
 				{
 					Matrix2D m;
 					m = new Matrix2D();
-					node.ConcatenateNodeMatrices(m, 75u, this.widgetHost);
+					node.ConcatenateNodeMatrices(m, 75u, this.rootWidget);
 
 					gs.PushMatrix(m, false);
 					node.OnDraw(gs, false, false, 0, 0);
@@ -1973,7 +1973,7 @@ public class WidgetHost : System.IDisposable
 
 						this.focusWidget = value;
 						this.focusWidget.HasFocus = true;
-						this.ixFocus = this.widgetHost.FindIndexByCriteria(typeof(Widget), true, true, this.focusWidget);
+						this.ixFocus = this.rootWidget.FindIndexByCriteria(typeof(Widget), true, true, this.focusWidget);
 					}
 				}
 			}
@@ -1989,7 +1989,7 @@ public class WidgetHost : System.IDisposable
 			if (defaultWidget != null)
 				return defaultWidget;
 
-			return (Widget) widgetHost.FindByCriteria(typeof(Widget), true, true, 0);
+			return (Widget) rootWidget.FindByCriteria(typeof(Widget), true, true, 0);
 		}
 
 		set
@@ -2019,7 +2019,7 @@ public class WidgetHost : System.IDisposable
 			focus = defaultWidget;
 
         if (focus != null && focus.Host == null)
-            focus = (Widget) this.widgetHost.FindByCriteria(typeof(Widget), true, true, this.ixFocus);
+            focus = (Widget) this.rootWidget.FindByCriteria(typeof(Widget), true, true, this.ixFocus);
 
 		return focus;
 	}
@@ -2052,10 +2052,10 @@ public class WidgetHost : System.IDisposable
 		looped = false;
 		if (cfw != null)
 		{
-			int index = this.widgetHost.FindIndexByCriteria(typeof(Widget), true, true, cfw);
+			int index = this.rootWidget.FindIndexByCriteria(typeof(Widget), true, true, cfw);
 			if (index >= 0)
 			{
-				int max = this.widgetHost.FindCountByCriteria(typeof(Widget), true, true);
+				int max = this.rootWidget.FindCountByCriteria(typeof(Widget), true, true);
 
 				int findIndex = previous ? index - 1 : index + 1;
 
@@ -2070,12 +2070,12 @@ public class WidgetHost : System.IDisposable
 					findIndex = 0;
 				}
 
-				widget = (Widget) widgetHost.FindByCriteria(typeof(Widget), true, true, findIndex);
+				widget = (Widget) rootWidget.FindByCriteria(typeof(Widget), true, true, findIndex);
 			}
 		}
 		else
 		{
-			widget = (Widget) widgetHost.FindByCriteria(typeof(Widget), true, true, 0);
+			widget = (Widget) rootWidget.FindByCriteria(typeof(Widget), true, true, 0);
 			looped = false;
 		}
 
