@@ -42,12 +42,12 @@ namespace Sony.RaldaVo.TextGen.CoreUI
             MouseUp += ScrollBar_MouseUp;
 
 
-            timer1.Tick += timer1_Tick;
+            repeatTimer.Tick += repeatTimer_Tick;
         }
 
         void ScrollBar_MouseUp()
         {
-            timer1.Enabled = false;
+            repeatTimer.Enabled = false;
         }
 
 
@@ -79,7 +79,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
             }
         }
 
-        void timer1_Tick(object sender, EventArgs e)
+        void repeatTimer_Tick(object sender, EventArgs e)
         {
             DoClick(TheClickSpot);
         }
@@ -121,13 +121,13 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                 }
 
 
-                PointF y = track.Convert(barBox.Location, 11u);
+                PointF barLocation = track.Convert(barBox.Location, 11u);
 
-                if (ptf.Y < y.Y)
+                if (ptf.Y < barLocation.Y)
                 {
                     clickSpot = ClickSpot.PageUp;
                 }
-                else if (ptf.Y > y.Y + barBox.Height)
+                else if (ptf.Y > barLocation.Y + barBox.Height)
                 {
                     clickSpot = ClickSpot.PageDown;
                 }
@@ -143,14 +143,14 @@ namespace Sony.RaldaVo.TextGen.CoreUI
             {
                 case ClickSpot.Up:
                     Scroll(ArrowScrollAmount);
-                    timer1.Interval = SystemInformation.MouseHoverTime / 2;
-                    timer1.Enabled = true;
+                    repeatTimer.Interval = SystemInformation.MouseHoverTime / 2;
+                    repeatTimer.Enabled = true;
                     break;
 
                 case ClickSpot.Down:
                     Scroll(-ArrowScrollAmount);
-                    timer1.Interval = SystemInformation.MouseHoverTime / 2;
-                    timer1.Enabled = true;
+                    repeatTimer.Interval = SystemInformation.MouseHoverTime / 2;
+                    repeatTimer.Enabled = true;
                     break;
 
                 case ClickSpot.PageUp:
@@ -237,7 +237,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
         }
 
         private double range = 1.0;
-        private Timer timer1 = new Timer();
+        private Timer repeatTimer = new Timer();
 
         public double Range
         {
