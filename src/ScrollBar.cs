@@ -107,7 +107,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                 if (ms != null)
                 {
                     Point pt = new Point(ms.X, ms.Y);
-                    ptf = Convert(pt, 11u);
+                    ptf = Convert(pt, (uint)Conversion.Global);
                 }
                 else
                 {
@@ -121,7 +121,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                 }
 
 
-                PointF barLocation = track.Convert(barBox.Location, 11u);
+                PointF barLocation = track.Convert(barBox.Location, (uint)Conversion.Global);
 
                 if (ptf.Y < barLocation.Y)
                 {

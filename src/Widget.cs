@@ -455,7 +455,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 					// If we are showing or hiding the element there may be
 					// animations, so we need to check for them with the more
 					// complex version
-					double opacityStart = -9.999999999999998e+14;
+					double opacityStart = Macro.NotSet;
 
 					if (Macro.IsNaN(node.Opacity))
 					{
@@ -588,7 +588,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 		/// </summary>
 		public void ToggleActivationTags(string tags, bool enable)
 		{
-			ToggleActivationTags(tags, enable, -9.999999999999998e+14);
+			ToggleActivationTags(tags, enable, Macro.NotSet);
 		}
 
 		public void ToggleActivationTags(string tags, bool enable, double delay)

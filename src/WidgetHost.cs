@@ -1717,9 +1717,9 @@ public class WidgetHost : System.IDisposable
 
 	public void PopContextMenu(Widget widget, PointF ptf, object context)
 	{
-		// Converts from the widget's coordinates with flags 11u and rounds by adding 0.5: 10.5,3.2
-		// becomes 11,3.
-		ptf = widget.Convert(ptf, 11u, null);
+		// Converts from the widget's coordinates with Conversion.Global and rounds by adding 0.5:
+		// 10.5,3.2 becomes 11,3.
+		ptf = widget.Convert(ptf, (uint)Conversion.Global, null);
 		PopContextMenu(widget, new Point((int)(ptf.X + 0.5), (int)(ptf.Y + 0.5)), context);
 	}
 
@@ -1903,11 +1903,9 @@ public class WidgetHost : System.IDisposable
 	/// <returns></returns>
 	public PointF ConvertToScreen(PointF ptf, Node node)
 	{
-		uint flags = 11u;
-
-		// Converted with flags 11u, then rounded for PointToScreen with the fraction added back:
-		// client x 10.3 becomes the screen x of pixel 10 plus 0.3.
-		PointF ptfGlobal = node.Convert(new PointF(ptf.X, ptf.Y), flags);
+		// Converted with Conversion.Global, then rounded for PointToScreen with the fraction added
+		// back: client x 10.3 becomes the screen x of pixel 10 plus 0.3.
+		PointF ptfGlobal = node.Convert(ptf, (uint)Conversion.Global);
 
 		Point ptGlobalRounded = new Point((int)Math.Round(ptfGlobal.X), (int)Math.Round(ptfGlobal.Y));
 		Point pt = control.PointToScreen(new Point(ptGlobalRounded.X, ptGlobalRounded.Y));
