@@ -276,8 +276,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 
             if (imeHandles.ContainsKey(control.Handle))
             {
-                IntPtr hImc = imeHandles[control.Handle];
-                return hImc;
+                return imeHandles[control.Handle];
             }
             return IntPtr.Zero;
         }
@@ -450,7 +449,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
         /// <returns></returns>
         private bool OnImeRequest(Control control, ref Message m)
         {
-            switch ((uint)m.WParam.ToInt32())
+            switch (m.WParam.ToInt32())
             {
                 case 0x06: // IMR_QUERYCHARPOSITION
                     return true;
@@ -473,11 +472,8 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                 IntPtr context = GetContext(controlInput);
 
                 byte[] str = new byte[512];
-                int len;
-                len = ImmGetCompositionString(context, type, (byte[])str, (uint)str.Length);
-                string imeCompString = System.Text.Encoding.Unicode.GetString(str, 0, len);
-
-                return imeCompString;
+                int len = ImmGetCompositionString(context, type, str, (uint)str.Length);
+                return System.Text.Encoding.Unicode.GetString(str, 0, len);
             }
 
             return string.Empty;
@@ -495,11 +491,11 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                 if (context != IntPtr.Zero)
                 {
                     byte[] str = new byte[512];
-                    int len = ImmGetCompositionString(context, GCS_COMPSTR, (byte[])str, (uint)str.Length);
+                    int len = ImmGetCompositionString(context, GCS_COMPSTR, str, (uint)str.Length);
                     string imeCompString = System.Text.Encoding.Unicode.GetString(str, 0, len);
 
                     byte[] attr = new byte[len / 2];
-                    int length = ImmGetCompositionString(context, GCS_COMPATTR, attr, (uint)(attr.Length));
+                    ImmGetCompositionString(context, GCS_COMPATTR, attr, (uint)(attr.Length));
 
                     int position = ImmGetCompositionString(context, GCS_CURSORPOS, null, 0);
 

@@ -380,7 +380,6 @@ namespace Sony.RaldaVo.TextGen.CoreUI
                         for (int i = 0; i < subPatterns.Count; i++)
                         {
                             PatternNode node = subPatterns[i];
-                            sampleObject.ToString();
                             if (!node.IsMatch(parent, sampleObject, sampleGet))
                             {
                                 if (node.softlink)
@@ -939,7 +938,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
             // process each style
             for (int i = elements.Count - 1; i >= 0; i--)
             {
-                StyleElement styleToApply = (StyleElement)elements[i];
+                StyleElement styleToApply = elements[i];
 
                 // for each rule
                 if (!styleToApply.IsControlElement)
@@ -1063,7 +1062,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 
             for (int i = elements.Count - 1; i >= 0; i--)
             {
-                StyleElement element = (StyleElement)elements[i];
+                StyleElement element = elements[i];
                 if (!element.IsControlElement && element.IsMatch(parent, widget.GetType(), widget.Id))
                 {
                     ApplyStyle(stylesApplied, widget, element);
@@ -1076,7 +1075,7 @@ namespace Sony.RaldaVo.TextGen.CoreUI
         {
             for (int i = elements.Count - 1; i >= 0; i--)
             {
-                StyleElement element = (StyleElement)elements[i];
+                StyleElement element = elements[i];
                 string skin = null;
                 for (int j = element.Properties.Count - 1; j >= 0; j--)
                 {

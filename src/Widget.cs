@@ -50,12 +50,12 @@ namespace Sony.RaldaVo.TextGen.CoreUI
 			public readonly float YFloat;
 
 			public MouseState(int x, int y, bool left, bool right)
-				: this((float)x, (float)y, left, right, false, 0, false, 0)
+				: this(x, y, left, right, false, 0, false, 0)
 			{
 			}
 
 			public MouseState(int x, int y, bool left, float pressure, bool eraser, uint time)
-				: this((float)x, (float)y, left, false, true, pressure, eraser, time)
+				: this(x, y, left, false, true, pressure, eraser, time)
 			{
 			}
 

@@ -334,7 +334,6 @@ public class WidgetHost : System.IDisposable
 		imageListDrag = new ImageListEx(this.control);
 		this.stylesheet = stylesheet;
 		this.update = update;
-		bool compositedControl = this.control.CanSelect;
 
 		this.rootWidget.Visible = true;
 		// Focus and DefaultWidget accept only widgets whose Host is this object.
@@ -618,7 +617,7 @@ public class WidgetHost : System.IDisposable
 		{
 			Widget widgetHandler;
 
-			widgetHandler = (Widget) ContainingWidget(hit);
+			widgetHandler = ContainingWidget(hit);
 
 			// The press is recorded and the state becomes PreDrag; a move beyond hitSlop from
 			// ptAnchor turns it into a drag, a release into a click.
@@ -733,18 +732,18 @@ public class WidgetHost : System.IDisposable
 		{
 			Widget subhandler;
 
-			subhandler = (Widget)ContainingWidget(subhit);
+			subhandler = ContainingWidget(subhit);
 			subhandler.OnMouseUp();
 			subhandler.Invalidate();
 		}
 
 		Widget widgetHandler;
-		widgetHandler = (Widget)ContainingWidget(hit);
+		widgetHandler = ContainingWidget(hit);
 
 		// Walks up while each widget promotes the drag to its parent, so OnEndDrag reaches the
 		// widget that took over the drag.
 		while (widgetHandler.PromoteDrag(hit))
-			widgetHandler = (Widget)ContainingWidget(widgetHandler.Parent);
+			widgetHandler = ContainingWidget(widgetHandler.Parent);
 
 		widgetHandler.OnEndDrag(cancel);
 		this.mouseState = MouseState.Inactive;
@@ -903,7 +902,7 @@ public class WidgetHost : System.IDisposable
 				{
 					foreach(Tablet.Packet packet in packets)
 					{
-						if(packet.Buttons == (uint) 1)
+						if(packet.Buttons == 1)
 					{
 						Point ptLocal = control.PointToClient(new Point(packet.X, packet.Y));
 						Point ptOffset = new Point(ptLocal.X - ptAnchor.X, ptLocal.Y - ptAnchor.Y);
@@ -1726,18 +1725,15 @@ public class WidgetHost : System.IDisposable
 	public void PopContextMenu(Widget widget, object context)
 	{
 		// Opens the menu at the current mouse position in client pixels.
-		System.Drawing.Point control_PointToClient = control.PointToClient(Control.MousePosition);
-		PopContextMenu(widget, control_PointToClient, context);
+		PopContextMenu(widget, control.PointToClient(Control.MousePosition), context);
 	}
 
 	private void InvalidateNodes(System.Collections.Generic.List<Node> nodes)
 	{
 		foreach (Node node in nodes)
 		{
-			RectangleF rectangleF = RectangleF.Empty;
-
 			// An empty rectangle makes rootWidget_Invalidated use the node's whole bounding box.
-			rootWidget_Invalidated(node, rectangleF, false);
+			rootWidget_Invalidated(node, RectangleF.Empty, false);
 		}
 	}
 
@@ -1908,7 +1904,7 @@ public class WidgetHost : System.IDisposable
 		PointF ptfGlobal = node.Convert(ptf, (uint)Conversion.Global);
 
 		Point ptGlobalRounded = new Point((int)Math.Round(ptfGlobal.X), (int)Math.Round(ptfGlobal.Y));
-		Point pt = control.PointToScreen(new Point(ptGlobalRounded.X, ptGlobalRounded.Y));
+		Point pt = control.PointToScreen(ptGlobalRounded);
 
 		return new PointF(pt.X + (ptfGlobal.X - ptGlobalRounded.X), pt.Y + (ptfGlobal.Y - ptGlobalRounded.Y));
 	}
