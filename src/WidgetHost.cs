@@ -1122,17 +1122,17 @@ public class WidgetHost : System.IDisposable
 	{
 		//Shrink image list when doing drag drop
 
-		Matrix2D m0;
-		GraphicsState gs0;
+		Matrix2D mxSource;
+		GraphicsState gsSource;
 
-		m0 = new Matrix2D();
-		dragSource.ConcatenateNodeMatrices(m0, 75u, null);
-		gs0 = new GraphicsState();
-		gs0.Matrix.Multiply(m0);
+		mxSource = new Matrix2D();
+		dragSource.ConcatenateNodeMatrices(mxSource, 75u, null);
+		gsSource = new GraphicsState();
+		gsSource.Matrix.Multiply(mxSource);
 
-		RectangleF rfBounds = dragSource.CalculateBoundingBox(gs0, true);
+		RectangleF rfBounds = dragSource.CalculateBoundingBox(gsSource, true);
 		// The source's origin in that space, used to place the drawing inside the cropped bitmap.
-		PointF ptf = gs0.Matrix.TransformPoint(new PointF(0, 0));
+		PointF ptf = gsSource.Matrix.TransformPoint(new PointF(0, 0));
 
 		Rectangle rBounds = Node.ConvertToBoundingRectangle(rfBounds);
 		rBounds = Rectangle.Inflate(rBounds, 2, 2);
@@ -1148,13 +1148,13 @@ public class WidgetHost : System.IDisposable
 			{
 				using (Graphics g = Graphics.FromImage(b))
 				{
-					GraphicsState gs1 = new GraphicsState(g);
+					GraphicsState gsBitmap = new GraphicsState(g);
 					// The translation puts the source's origin at its offset from the bitmap's
 					// top-left corner.
-					gs1.Matrix.Translate(ptf.X - rBounds.X, ptf.Y - rBounds.Y);
+					gsBitmap.Matrix.Translate(ptf.X - rBounds.X, ptf.Y - rBounds.Y);
 
 					// draw content into background sized bitmap
-					dragSource.OnDraw(gs1);
+					dragSource.OnDraw(gsBitmap);
 
 					// Built once and reused for every later drag.
 					if (dragMask == null)
@@ -1864,8 +1864,8 @@ public class WidgetHost : System.IDisposable
 		if (this.layoutChanges > 0)
 		{
 			// PrepForDraw gets a fresh state with the same matrix and refills topMostNodes.
-			GraphicsState gs2 = new GraphicsState(gs.Matrix);
-			this.rootWidget.PrepForDraw(gs2, topMostNodes);
+			GraphicsState gsPrep = new GraphicsState(gs.Matrix);
+			this.rootWidget.PrepForDraw(gsPrep, topMostNodes);
 			this.layoutChanges = 0;
 		}
 
